@@ -177,11 +177,11 @@ namespace AUTODYNWRAPPER
                             // A null result only produces a warning. CombinePaths then gets a null
                             // part, and any exception it throws lands in the catch below, which
                             // falls back to the local slave path.
-                            string path = GetRemotePath(pair.Key, "AWP_ROOT" + Program.MelmedexVersion);
+                            string path = GetRemotePath(pair.Key, "AWP_ROOT" + Program.AnsysVersion);
 
                             if (path == null)
                             {
-                                Program.ErrorHandler.PrintWarning("AD_Error_EnvironmentVariableNotSetOnMachine", "AWP_ROOT" + Program.MelmedexVersion, pair.Key);
+                                Program.ErrorHandler.PrintWarning("AD_Error_EnvironmentVariableNotSetOnMachine", "AWP_ROOT" + Program.AnsysVersion, pair.Key);
                             }
                             else
                             {
