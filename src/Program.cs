@@ -30,7 +30,7 @@ namespace AUTODYNWRAPPER
             Arguments arguments = new Arguments();
             arguments.ReadArguments(args);
             arguments.Validate();
-            return 0;
+            return AutodynWrapper.Run(arguments);
         }
     }
 }

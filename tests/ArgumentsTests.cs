@@ -27,6 +27,8 @@ namespace AUTODYNWRAPPER.Tests
         [InlineData("model_5.ad -slaves 1 -machines localhost:1", "slaves are already set")]
         [InlineData("model_5.ad -machines localhost:1,LOCALHOST:2", "given more than once")]
         [InlineData("model_5.ad -mpi ibmmpi -mpi ibmmpi", "MPI type is already set")]
+        [InlineData("model_5.ad -mpi openmpi", "The MPI type 'openmpi' given for 'model_5.ad' is invalid")]
+        [InlineData("model_5.ad -machines nohost.invalid:1", "cannot be reached")]
         [InlineData("model_5.ad -beta -betadev", "only one of -beta, -betadev and -nobeta")]
         [InlineData("model_5.ad -noinput", "-noinput is not allowed on Linux")]
         [InlineData("model_5.ad -nodes node1", "-nodes is only allowed with -mpi mscluster")]

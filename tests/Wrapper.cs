@@ -11,7 +11,10 @@ namespace AUTODYNWRAPPER.Tests
     /// </summary>
     internal sealed class Wrapper : IDisposable
     {
-        private static readonly string Root = FindRoot();
+        /// <summary>
+        /// The root of the clone, which holds the stand-ins.
+        /// </summary>
+        public static readonly string Root = FindRoot();
 
         /// <summary>
         /// The folder the wrapper runs in, where the models are made.
