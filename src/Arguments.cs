@@ -160,8 +160,8 @@ namespace AUTODYNWRAPPER
 
                 switch (currArg)
                 {
-                    // Accepted and ignored, and DoublePrecision is never set here.
                     case "-double":
+                        DoublePrecision = true;
                         break;
 
                     case "-machines":
@@ -259,10 +259,7 @@ namespace AUTODYNWRAPPER
                         // them.
                         if ((Environment.OSVersion.Platform == PlatformID.Unix) && (whiteSpaceArg != 0))
                         {
-                            GetUnixCmdLineInp(argsIndex, args);
-                            // The skip equals the index of the -whitespaces value, not the number
-                            // of pieces consumed.
-                            argsIndex = (argsIndex + whiteSpaceArg);
+                            argsIndex = GetUnixCmdLineInp(argsIndex, args);
                         }
                         else
                         {
@@ -353,9 +350,9 @@ namespace AUTODYNWRAPPER
         /// Rebuilds an input path that the shell split at spaces. With a -whitespaces value such as
         /// "1,2", the pieces a, b, c.ad become "a b  c.ad": the Nth count is the number of spaces
         /// put before the (N+1)th piece. Ident gets the "-whitespaces ..." form only when some gap
-        /// is wider than one space.
+        /// is wider than one space. Returns the index of the last argument consumed.
         /// </summary>
-        private void GetUnixCmdLineInp(int argsIndex, string[] args)
+        private int GetUnixCmdLineInp(int argsIndex, string[] args)
         {
 
             bool setW = false;
@@ -485,6 +482,7 @@ namespace AUTODYNWRAPPER
                     Ident = "\"" + args[argsIndex] + "\"";
                 }
             }//end no whitespace arg case   
+            return argsIndex;
         }
 
         /// <summary>

@@ -303,8 +303,8 @@ namespace AUTODYNWRAPPER
                 mpiEnvironmentVariable = "-genv MELMEDEX_EXD_MPI_TYPE msmpi";
                 sharedAppData = "-genv APPDATA \"" + platformDependentData.SharedAppDataDir + "\"";
 
-                MasterExe = Path.Combine(platformDependentData.MasterPath, "Melmedex.Solvers.AUTODYN.exe");
-                SlaveExe = Path.Combine(platformDependentData.SlavePath, "Melmedex.Solvers.AUTODYN.Slave.exe");
+                MasterExe = Path.Combine(platformDependentData.MasterPath, platformDependentData.ExecutableName);
+                SlaveExe = Path.Combine(platformDependentData.SlavePath, platformDependentData.SlaveExecutableName);
             }
             else
             {

@@ -256,6 +256,8 @@ namespace AUTODYNWRAPPER
             // On Linux the job runs next to the ident file, and the solver is passed only its file
             // name relative to that folder.
             WorkingDirectory = Path.GetDirectoryName(args.Ident);
+            if (String.IsNullOrEmpty(WorkingDirectory))
+                WorkingDirectory = Environment.CurrentDirectory;
 
             string prec = (args.DoublePrecision) ? "_dp" : "";
             if (args.ExD)

@@ -190,5 +190,38 @@ namespace AUTODYNWRAPPER.Tests
             Assert.Contains("adslave182: args [] folder [" + wrapper.Folder + "] APPDATA [", output);
             Assert.Contains("MELMEDEX_EXD_MPI_TYPE [ibmmpi]", output);
         }
+
+        [Fact]
+        public void DoubleRunsTheDoublePrecisionPrograms()
+        {
+            string model = wrapper.Model("model_5.ad");
+
+            Assert.Contains("autodyn_dp182: args [-i ./model_5.ad -c 5]", wrapper.Run(model, "-double").Output);
+            string output = wrapper.Run(model, "-double", "-slaves", "1").Output;
+            Assert.Contains("autodyn_dp182: args [-i ./model_5.ad -c 5]", output);
+            Assert.Contains("adslave_dp182: args []", output);
+        }
+
+        [Fact]
+        public void WhitespacesRebuildsAModelPathSplitAtSpaces()
+        {
+            string[] pieces = wrapper.Model("my big model_3.ad").Split(' ');
+
+            (int exitCode, string output) = wrapper.Run(new[] { "-whitespaces", "1,1", "-i" }.Concat(pieces).ToArray());
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains("autodyn182: args [-i ./my big model_3.ad -c 3] folder [" + wrapper.Folder + "]", output);
+        }
+
+        [Fact]
+        public void ModelWithoutAFolderRunsInTheCurrentFolder()
+        {
+            wrapper.Model("model_5.ad");
+
+            (int exitCode, string output) = wrapper.Run("model_5.ad");
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains("autodyn182: args [-i ./model_5.ad -c 5] folder [" + wrapper.Folder + "]", output);
+        }
     }
 }
