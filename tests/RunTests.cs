@@ -94,8 +94,8 @@ namespace AUTODYNWRAPPER.Tests
         [Fact]
         public void MachinesRunOneSlaveLineEachWithTheirFolders()
         {
-            string slaves = Path.GetDirectoryName(wrapper.Model("slaves/adslave182"));
-            File.Copy(Path.Combine(Wrapper.Root, "stubs", "solver"), Path.Combine(slaves, "adslave182"), true);
+            string slaves = Directory.CreateDirectory(Path.Combine(wrapper.Folder, "slaves")).FullName;
+            File.Copy(Path.Combine(Wrapper.Root, "stubs", "solver"), Path.Combine(slaves, "adslave182"));
 
             (int exitCode, string output) = wrapper.Run(wrapper.Model("model_5.ad"), "-machines", "127.0.0.1:2:" + slaves + ",localhost:1", "-st");
 
@@ -112,7 +112,7 @@ namespace AUTODYNWRAPPER.Tests
         [Fact]
         public void FailingSlaveFailsTheRun()
         {
-            string slaves = Path.GetDirectoryName(wrapper.Model("slaves/adslave182"));
+            string slaves = Directory.CreateDirectory(Path.Combine(wrapper.Folder, "slaves")).FullName;
             File.WriteAllText(Path.Combine(slaves, "adslave182"), "#!/bin/sh\nexit 3\n");
             File.SetUnixFileMode(Path.Combine(slaves, "adslave182"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
 
