@@ -310,10 +310,9 @@ namespace AUTODYNWRAPPER
                     case "-dir":
                         argsIndex++;
 
-                        // The directory is set only when the literal "-exd" appears in args, which
-                        // is case-sensitive. Otherwise dir stays "" and Ident is left unprefixed
-                        // by Path.Combine.
-                        if (args.Contains("-exd"))
+                        // The directory is set only when "-exd", in any case, appears in args.
+                        // Otherwise dir stays "" and Ident is left unprefixed by Path.Combine.
+                        if (args.Contains("-exd", StringComparer.OrdinalIgnoreCase))
                         {
                             dir = args[argsIndex];
                         }
@@ -368,10 +367,9 @@ namespace AUTODYNWRAPPER
                 int whiteSpaces = 0;
                 string[] ws = args[whiteSpaceArg].Split(',');
 
-                // Appends pieces until the name ends in ".ad" or args runs out. A piece shorter
-                // than 3 characters makes Substring throw, and too few counts make ws[WsOffset]
-                // throw.
-                while (Ident.Substring(Ident.Length - 3, 3).ToLower() != ".ad")
+                // Appends pieces until the name ends in ".ad" or args runs out. Too few counts
+                // make ws[WsOffset] throw.
+                while (!Ident.ToLower().EndsWith(".ad"))
                 {
                     argsIndex++;
 
@@ -586,7 +584,7 @@ namespace AUTODYNWRAPPER
             // Validate connection to remote machines
             foreach (KeyValuePair<string, MachineDefinition> pair in MachinesWithSlaves)
             {
-                Ping pingSender = new Ping();
+                using Ping pingSender = new Ping();
                 PingOptions options = new PingOptions();
 
                 // Use the default Ttl value which is 128,

@@ -101,7 +101,7 @@ namespace AUTODYNWRAPPER
             // executable path on the line.
             if(arguments.ExD && Environment.OSVersion.Platform == PlatformID.Unix)
             {
-                envirmentVars = Environment.ExpandEnvironmentVariables(@"%AWP_ROOT182%/aisol/.workbench -cmd");
+                envirmentVars = Environment.ExpandEnvironmentVariables("%AWP_ROOT" + Program.AnsysVersion + @"%/aisol/.workbench -cmd");
 
                 // Contains matches "-i" anywhere in the string, but Replace only removes the form
                 // with a trailing space.
@@ -236,7 +236,7 @@ namespace AUTODYNWRAPPER
             string envirmentVars = "";
             if (exd && Environment.OSVersion.Platform == PlatformID.Unix)
             {
-                envirmentVars = Environment.ExpandEnvironmentVariables(@"%AWP_ROOT182%/aisol/.workbench -cmd ");
+                envirmentVars = Environment.ExpandEnvironmentVariables("%AWP_ROOT" + Program.AnsysVersion + @"%/aisol/.workbench -cmd ");
             }
 
             // MS-MPI separates each program section with ':'. For example, ": -n 4 path" starts a
@@ -381,8 +381,9 @@ namespace AUTODYNWRAPPER
             try
             {
                 // OpenSubKey returns null if the key is missing. The NullReferenceException that
-                // follows is caught below and gives a null result.
-                RegistryKey ckey = RegistryKey.OpenRemoteBaseKey(RegistryHive.CurrentUser, machine).OpenSubKey("Environment");
+                // follows is caught below, and the system scope is still read.
+                using RegistryKey hive = RegistryKey.OpenRemoteBaseKey(RegistryHive.CurrentUser, machine);
+                using RegistryKey ckey = hive.OpenSubKey("Environment");
 
                 foreach (string valueName in ckey.GetValueNames())
                 {
@@ -393,12 +394,20 @@ namespace AUTODYNWRAPPER
                     }
                 }
                 ckey.Close();
+            }
+            catch (Exception)
+            {
+                Program.ErrorHandler.PrintVerbose("Problem accessing remote environment variable");
+            }
 
+            try
+            {
                 // The user value wins, and the system Environment key is read only when no user
                 // value was found.
                 if (path == null)
                 {
-                    ckey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, machine).OpenSubKey(@"System\CurrentControlSet\Control\Session Manager\Environment");
+                    using RegistryKey hive = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, machine);
+                    using RegistryKey ckey = hive.OpenSubKey(@"System\CurrentControlSet\Control\Session Manager\Environment");
 
                     foreach (string valueName in ckey.GetValueNames())
                     {

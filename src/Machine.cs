@@ -89,10 +89,7 @@ namespace AUTODYNWRAPPER
                         // with the Parent property that gets rid of additional \Inc
                         String msmpiInc = Program.AutodynWrapper.ExpandEnvironmentVariable("MSMPI_INC");
                         Program.ErrorHandler.PrintVerbose("MSMPI_INC (ENV VAR) = " + msmpiInc);
-                        // CreateDirectory returns the existing folder without error when it is
-                        // already present, so this only resolves the path; if MSMPI_INC is not
-                        // set, its value decides what gets created or whether it throws.
-                        DirectoryInfo msmpiInfo = Directory.CreateDirectory(msmpiInc);
+                        DirectoryInfo msmpiInfo = new DirectoryInfo(msmpiInc);
                         // Parent strips the trailing Inc folder so that bin can be appended, e.g.
                         // a folder ending in \Inc\ becomes its parent, and then parent\bin.
                         msmpiInc = msmpiInfo.Parent.FullName;
@@ -163,9 +160,10 @@ namespace AUTODYNWRAPPER
                         if (!String.IsNullOrWhiteSpace(EXD_MPI_ROOT))
                         {
 
-                            // MPI_ROOT is expanded only when EXD_MPI_ROOT is set, and is not
-                            // checked for null before expanding.
-                            this.MPI_ROOT = Environment.ExpandEnvironmentVariables(this.MPI_ROOT);
+                            // MPI_ROOT is expanded only when EXD_MPI_ROOT is set, and only when
+                            // it is set itself.
+                            if (this.MPI_ROOT != null)
+                                this.MPI_ROOT = Environment.ExpandEnvironmentVariables(this.MPI_ROOT);
                             EXD_MPI_ROOT = Environment.ExpandEnvironmentVariables(EXD_MPI_ROOT);
                             MPILocation = Program.AutodynWrapper.CombinePaths(EXD_MPI_ROOT, "bin");
                         }
@@ -262,9 +260,8 @@ namespace AUTODYNWRAPPER
             string prec = (args.DoublePrecision) ? "_dp" : "";
             if (args.ExD)
             {
-                // This path is fixed to the 182 root variable regardless of Program.AnsysVersion.
-                MasterPath = Environment.ExpandEnvironmentVariables("%AWP_ROOT182%/aisol/CommonFiles/%ANSYS_SYSDIR%");
-                SlavePath = Environment.ExpandEnvironmentVariables("%AWP_ROOT182%/aisol/CommonFiles/%ANSYS_SYSDIR%");
+                MasterPath = Environment.ExpandEnvironmentVariables("%AWP_ROOT" + Program.AnsysVersion + "%/aisol/CommonFiles/%ANSYS_SYSDIR%");
+                SlavePath = Environment.ExpandEnvironmentVariables("%AWP_ROOT" + Program.AnsysVersion + "%/aisol/CommonFiles/%ANSYS_SYSDIR%");
                 ExecutableName = "ansys.solvers.autodyn.exe";
                 SlaveExecutableName = "ansys.solvers.autodyn.slave.exe";
             }
@@ -387,19 +384,12 @@ namespace AUTODYNWRAPPER
             bool result = false;
 
             DirectoryInfo parentDir = childDirectory.Parent;
-            // Lists the subfolders of the parent, so the check passes when any sibling folder of
-            // the child has the given name, not only when the parent itself is named that way.
-            DirectoryInfo[] files = parentDir.GetDirectories();
-
-            foreach (DirectoryInfo dir in files)
+            String foundFolder = parentDir.Name;
+            // Compares the parent's own name with ordinal, case-sensitive equality, so a parent
+            // named "bin" does not match "Bin".
+            if (foundFolder == parentName)
             {
-                String foundFolder = dir.Name;
-                // Compares each child's name with ordinal, case-sensitive equality, so a sibling
-                // named "bin" does not match "Bin".
-                if (foundFolder == parentName)
-                {
-                    result = true;
-                }
+                result = true;
             }
 
             return result;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -205,12 +204,12 @@ namespace AUTODYNWRAPPER.Tests
         [Fact]
         public void WhitespacesRebuildsAModelPathSplitAtSpaces()
         {
-            string[] pieces = wrapper.Model("my big model_3.ad").Split(' ');
+            wrapper.Model("my big model_3.ad");
 
-            (int exitCode, string output) = wrapper.Run(new[] { "-whitespaces", "1,1", "-i" }.Concat(pieces).ToArray());
+            (int exitCode, string output) = wrapper.Run("-c", "2", "-whitespaces", "1,1", "-i", "my", "big", "model_3.ad", "-c", "9");
 
             Assert.Equal(0, exitCode);
-            Assert.Contains("autodyn182: args [-i ./my big model_3.ad -c 3] folder [" + wrapper.Folder + "]", output);
+            Assert.Contains("autodyn182: args [-i ./my big model_3.ad -c 9] folder [" + wrapper.Folder + "]", output);
         }
 
         [Fact]
