@@ -108,7 +108,7 @@ namespace AUTODYNWRAPPER
         /// <summary>
         /// Number of beta options entered.
         /// </summary>
-        public int NoBetaOptions { get; set; }
+        public int NumberBetaOptions { get; set; }
 
         /// <summary>
         /// Determine if the MPI type has been set.
@@ -139,7 +139,7 @@ namespace AUTODYNWRAPPER
             IfMachinesUsed = false;
             ExD = false;
             whiteSpaceArg = 0;
-            NoBetaOptions = 0;
+            NumberBetaOptions = 0;
             MPITypeSet = false;
             dir = "";
         }
@@ -233,17 +233,17 @@ namespace AUTODYNWRAPPER
 
                     case "-beta":
                         BetaFlag = Beta.Beta;
-                        NoBetaOptions++;
+                        NumberBetaOptions++;
                         break;
 
                     case "-betadev":
                         BetaFlag = Beta.BetaDev;
-                        NoBetaOptions++;
+                        NumberBetaOptions++;
                         break;
 
                     case "-nobeta":
                         BetaFlag = Beta.NoBeta;
-                        NoBetaOptions++;
+                        NumberBetaOptions++;
                         break;
 
                     case "-noinput":
@@ -628,7 +628,7 @@ namespace AUTODYNWRAPPER
 
             // -beta, -betadev and -nobeta are mutually exclusive, and repeating any of them also
             // counts.
-            if (NoBetaOptions > 1)
+            if (NumberBetaOptions > 1)
             {
                 Program.ErrorHandler.PrintError("NoBetaOptions");
             }
