@@ -334,7 +334,7 @@ namespace AUTODYNWRAPPER
             string checkingParentName = "";
             string checkingParentParentName = "";
 
-            DirectoryInfo workingDir = new DirectoryInfo(MasterPath);
+            DirectoryInfo masterDir = new DirectoryInfo(MasterPath);
            
             if (Environment.OSVersion.Platform == PlatformID.Unix)
             {            
@@ -355,11 +355,11 @@ namespace AUTODYNWRAPPER
                 checkingParentParentName = "aisol";
             }
 
-            if (CheckDirectoryParentName(workingDir, checkingParentName))
+            if (CheckDirectoryParentName(masterDir, checkingParentName))
             {
                 // The grandparent level is checked only when the parent level passes; its result
                 // is ignored, as is the first one beyond gating this call.
-                CheckDirectoryParentName(workingDir.Parent, checkingParentParentName);
+                CheckDirectoryParentName(masterDir.Parent, checkingParentParentName);
             }
 
             // Check for existence of various elements
