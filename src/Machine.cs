@@ -384,10 +384,9 @@ namespace AUTODYNWRAPPER
             bool result = false;
 
             DirectoryInfo parentDir = childDirectory.Parent;
-            String foundFolder = parentDir.Name;
             // Compares the parent's own name with ordinal, case-sensitive equality, so a parent
             // named "bin" does not match "Bin".
-            if (foundFolder == parentName)
+            if (parentDir.Name == parentName)
             {
                 result = true;
             }
